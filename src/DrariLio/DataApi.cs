@@ -6,7 +6,7 @@ namespace DrariLio {
 	public class DataAPI {
 		private const string KEY = "YOUR_API_KEY";
 
-		private const string HOST = "http://api-release-01.vpnservice.example";
+		private static string HOST => VPNProxy.Properties.Settings.Default.ApiHost;
 		private const string APIVersion = "v1";
 		public static string VPNListApi() {
 			string ename = WinAes.Encrypt("vpnlist", KEY);
@@ -15,6 +15,11 @@ namespace DrariLio {
 		}
 		public static string APPInfoApi() {
 			string ename = WinAes.Encrypt("appinfo", KEY);
+			string eapiversion = WinAes.Encrypt(APIVersion, KEY);
+			return $"{HOST}/{eapiversion}/{ename}";
+		}
+		public static string FeedbackApi() {
+			string ename = WinAes.Encrypt("feedback", KEY);
 			string eapiversion = WinAes.Encrypt(APIVersion, KEY);
 			return $"{HOST}/{eapiversion}/{ename}";
 		}

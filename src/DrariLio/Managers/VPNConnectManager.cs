@@ -10,9 +10,6 @@ using VPNProxy.Tool;
 using System.Reflection;
 
 namespace DrariLio.Managers {
-	public enum VPNConnectStatus{
-		Disconnected,Connected,Connecting,Disconnecting
-	}
 	    /// <summary>vpn连接管理器 管理RAS</summary>
 	public class VPNConnectManager {
 
@@ -74,6 +71,7 @@ namespace DrariLio.Managers {
 			Dialer.PhoneBookPath = AllUsersPhoneBook.Path;
 			Dialer.PhoneNumber = currentNode.aname;
             Dialer.Credentials = new NetworkCredential(currentNode.username, currentNode.pass);
+            Dialer.DialCompleted -= Dialer_DialCompleted;
             Dialer.DialCompleted += new EventHandler<DialCompletedEventArgs>(Dialer_DialCompleted);
 			Dialer.DialAsync();
 			status = VPNConnectStatus.Connecting;

@@ -10,7 +10,6 @@ using WinCoreLib.Core.Net;
 using Windows.Web.Http;
 using System.Net;
 using System.Windows.Threading;
-using Windows.System.Threading;
 using DrariLio;
 using Newtonsoft.Json;
 
@@ -95,7 +94,7 @@ namespace DrariLio.Managers {
             try {
                 object v = LocalStore.Instance.GetObject("app_start_time");
                 long times = 0;
-                if (v != null) times = (long)v;
+                if (v != null) times = Convert.ToInt64(v);
                 times = times + 1;
                 LocalStore.Instance.SetObject("app_start_time", times);
                 LocalStore.Instance.AsyncFile();
@@ -123,7 +122,7 @@ namespace DrariLio.Managers {
                 }
                 object v= LocalStore.Instance.GetObject("app_first_start_time");
                 if (v == null) return false;
-                long fv = (long)v;
+                long fv = Convert.ToInt64(v);
                 DateTime start = new DateTime(1970, 1, 1).ToLocalTime();
                 long hours = (long)(System.DateTime.Now.ToLocalTime() - start).TotalHours;
                 if(hours-fv >= appNodeChooseInfo.disablelaterbuttonafter*24) {
@@ -139,7 +138,7 @@ namespace DrariLio.Managers {
             try {
                 object sv=LocalStore.Instance.GetObject("app_start_time");
                 if (sv == null) return false;
-                if ((long)sv < appNodeChooseInfo.reviewAfterStartTimes) return false;
+                if (Convert.ToInt64(sv) < appNodeChooseInfo.reviewAfterStartTimes) return false;
                 object urv = LocalStore.Instance.GetObject("app_is_user_reviewed");
                 if (urv != null) return false;
                 object rlts= LocalStore.Instance.GetObject("app_review_last_show");
@@ -148,7 +147,7 @@ namespace DrariLio.Managers {
                 }
                 DateTime start = new DateTime(1970, 1, 1).ToLocalTime();
                 long hours = (long)(System.DateTime.Now.ToLocalTime() - start).TotalHours;
-                if (hours - (long)rlts >= appNodeChooseInfo.showReviewAfter*24) {
+                if (hours - Convert.ToInt64(rlts) >= appNodeChooseInfo.showReviewAfter*24) {
                     return true;
                 } else {
                     return false;

@@ -12,5 +12,16 @@ namespace VPNProxy.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://api-release-01.vpnservice.example")]
+        public string ApiHost {
+            get {
+                return ((string)(this["ApiHost"]));
+            }
+            set {
+                this["ApiHost"] = value;
+            }
+        }
     }
 }

@@ -6,22 +6,22 @@ using System.Threading.Tasks;
 using System.Runtime.Serialization.Json;
 using Windows.Storage;
 
-namespace VPNProxy.Tool
+namespace WinCoreLib.Core.Store
 {
-    class AppDataHelper
+    public class LocalStore
     {
-        private static readonly AppDataHelper instance;
+        private static readonly LocalStore instance;
         private Dictionary<string, object> map = new Dictionary<string, object>();
         /// <summary>
         /// The static constructor builds the only instance once, so the settings file is read the
         /// first time Instance is touched.
         /// </summary>
-        static AppDataHelper()
+        static LocalStore()
         {
-            instance = new AppDataHelper();
+            instance = new LocalStore();
         }
 
-        private AppDataHelper()
+        private LocalStore()
         {
             // This async void call is not awaited, so the read below may start before the file
             // exists; the catch then leaves the map empty.
@@ -42,7 +42,7 @@ namespace VPNProxy.Tool
             map = (Dictionary<string, object>) getObjectByJson(jsonStr, temp);
         }
 
-        public static AppDataHelper Instance
+        public static LocalStore Instance
         {
             get
             {

@@ -1,0 +1,4 @@
+namespace WinCoreLib.Core.Tool {
+	public static class Log {
+	}
+}
