@@ -23,7 +23,8 @@ namespace VPNProxy
                 return;
             }
             Sendbtn.IsEnabled = false;
-            string result = await new BaseHttpService(DataAPI.FeedbackApi()).SendPostRequest(DataAPI.FeedbackApi(), text);
+            string url = DataAPI.FeedbackApi();
+            string result = await new BaseHttpService(url).SendPostRequest(url, text);
             Sendbtn.IsEnabled = true;
             if (result == null)
             {

@@ -196,14 +196,12 @@ namespace DotRas
 
     public class DialCompletedEventArgs : EventArgs
     {
-        public DialCompletedEventArgs(bool connected, Exception error)
+        public DialCompletedEventArgs(bool connected)
         {
             Connected = connected;
-            Error = error;
         }
 
         public bool Connected { get; private set; }
-        public Exception Error { get; private set; }
     }
 
     public class RasDialer
@@ -222,7 +220,6 @@ namespace DotRas
                 throw new InvalidOperationException("A dial is already in progress.");
             }
             IsBusy = true;
-            RasHandle handle = new RasHandle();
             string entryName = EntryName;
             string phoneBookPath = PhoneBookPath;
             NetworkCredential credentials = Credentials;
@@ -230,32 +227,24 @@ namespace DotRas
             {
                 // A dial takes a moment: the line is negotiated before it completes.
                 await Task.Delay(300);
-                DialCompletedEventArgs result;
+                bool connected = false;
                 try
                 {
+                    // The named entry must be in the book, with credentials to log on; an unreadable book dials nothing.
                     RasEntry entry = RasPhoneBook.FindEntry(phoneBookPath, entryName);
-                    if (entry == null)
-                    {
-                        result = new DialCompletedEventArgs(false, new InvalidOperationException("The entry does not exist in the phone book."));
-                    }
-                    else if (string.IsNullOrEmpty(credentials?.UserName ?? entry.UserName))
-                    {
-                        result = new DialCompletedEventArgs(false, new UnauthorizedAccessException("No credentials are set."));
-                    }
-                    else
-                    {
-                        RasConnection.Add(new RasConnection(entryName, handle));
-                        result = new DialCompletedEventArgs(true, null);
-                    }
+                    connected = entry != null && !string.IsNullOrEmpty(credentials?.UserName ?? entry.UserName);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    result = new DialCompletedEventArgs(false, ex);
+                }
+                if (connected)
+                {
+                    RasConnection.Add(new RasConnection(entryName));
                 }
                 IsBusy = false;
-                DialCompleted?.Invoke(this, result);
+                DialCompleted?.Invoke(this, new DialCompletedEventArgs(connected));
             });
-            return handle;
+            return new RasHandle();
         }
     }
 
@@ -269,14 +258,12 @@ namespace DotRas
         private static readonly List<RasConnection> active = new List<RasConnection>();
         private bool open = true;
 
-        internal RasConnection(string entryName, RasHandle handle)
+        internal RasConnection(string entryName)
         {
             EntryName = entryName;
-            Handle = handle;
         }
 
         public string EntryName { get; private set; }
-        public RasHandle Handle { get; private set; }
 
         internal static void Add(RasConnection connection)
         {

@@ -36,7 +36,6 @@ namespace Windows.Services.Store
 
     public class StoreLicense
     {
-        public string InAppOfferToken { get; internal set; }
         public bool IsActive { get; internal set; }
     }
 
@@ -76,7 +75,7 @@ namespace Windows.Services.Store
 
         public Task<StoreAppLicense> GetAppLicenseAsync()
         {
-            var licenses = Paid ? Catalog().ToDictionary(p => p.StoreId, p => new StoreLicense { InAppOfferToken = p.InAppOfferToken, IsActive = true }) : new Dictionary<string, StoreLicense>();
+            var licenses = Paid ? Catalog().ToDictionary(p => p.StoreId, p => new StoreLicense { IsActive = true }) : new Dictionary<string, StoreLicense>();
             return Task.FromResult(new StoreAppLicense { AddOnLicenses = licenses });
         }
 
