@@ -10,15 +10,16 @@ namespace VPNProxy.Tests
     public class LocalStoreTests
     {
         /// <summary>
-        /// Runs one start of the program in a fresh application domain, which reads the store from its file.
+        /// Runs one start of the program in a fresh application domain, which reads the store from its file,
+        /// and gives back what the start put under "result".
         /// </summary>
-        private static long StartTheProgram()
+        private static object StartTheProgram(CrossAppDomainDelegate start)
         {
             AppDomain program = AppDomain.CreateDomain("program", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                program.DoCallBack(CountAStart);
-                return (long)program.GetData("starts");
+                program.DoCallBack(start);
+                return program.GetData("result");
             }
             finally
             {
@@ -29,14 +30,29 @@ namespace VPNProxy.Tests
         private static void CountAStart()
         {
             VPNDataManager.Instance.appStartTimesAdd();
-            AppDomain.CurrentDomain.SetData("starts", Convert.ToInt64(LocalStore.Instance.GetObject("app_start_time")));
+            AppDomain.CurrentDomain.SetData("result", Convert.ToInt64(LocalStore.Instance.GetObject("app_start_time")));
         }
 
         [Fact]
         public void TheStartCountGoesOnAcrossRestarts()
         {
-            long first = StartTheProgram();
-            Assert.Equal(first + 1, StartTheProgram());
+            long first = (long)StartTheProgram(CountAStart);
+            Assert.Equal(first + 1, (long)StartTheProgram(CountAStart));
+        }
+
+        private static void AskForTheLaterButton()
+        {
+            AppDomain.CurrentDomain.SetData("result", VPNDataManager.Instance.appNeedHideLaterButton());
+        }
+
+        [Fact]
+        public void TheCachedAppInfoHidesTheLaterButtonAfterARestart()
+        {
+            LocalStore store = EmptyStore();
+            VPNDataManager.Instance.appFirstStart();
+            store.SetObject("app_node_choose_info", "{\"pingweight\": 2, \"countweight\": 5, \"reviewafter\": 3, \"disablelaterbuttonafter\": 0}");
+            store.AsyncFile();
+            Assert.True((bool)StartTheProgram(AskForTheLaterButton));
         }
 
         private static long HoursNow()

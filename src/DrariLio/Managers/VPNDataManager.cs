@@ -178,6 +178,7 @@ namespace DrariLio.Managers {
                 this.appNodeChooseInfo.pingWeight = (int)resData2["pingweight"];
                 this.appNodeChooseInfo.countWeight = (int)resData2["countweight"];
                 this.appNodeChooseInfo.reviewAfterStartTimes = (int)resData2["reviewafter"];
+                this.appNodeChooseInfo.disablelaterbuttonafter = (int)resData2["disablelaterbuttonafter"];
                 
             } catch (Exception e) {
                 e.ToString();
