@@ -38,11 +38,6 @@ namespace ApiServer
             listener.BeginGetContext(OnRequest, null);
         }
 
-        public void Stop()
-        {
-            listener.Close();
-        }
-
         private void OnRequest(IAsyncResult ar)
         {
             HttpListenerContext context;

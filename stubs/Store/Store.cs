@@ -106,11 +106,9 @@ namespace Windows.Services.Store
     /// </summary>
     internal sealed class WindowStoreContext : StoreContext, VPNProxy.StartPage.IInitializeWithWindow
     {
-        private IntPtr ownerWindow;
-
+        // No store dialog is shown, so there is no window to tie it to.
         void VPNProxy.StartPage.IInitializeWithWindow.Initialize(IntPtr hwnd)
         {
-            ownerWindow = hwnd;
         }
     }
 }
