@@ -18,7 +18,7 @@ namespace DotRas
     public enum RasPreSharedKey { Client }
     public enum RasConnectionState { Connected, Disconnected }
 
-    public class RasPhoneBook
+    public class RasPhoneBook : IDisposable
     {
         public string Path { get; private set; }
         public RasEntryCollection Entries { get; private set; }
@@ -37,6 +37,11 @@ namespace DotRas
         {
             Path = phoneBookPath;
             Entries.Load(File.Exists(phoneBookPath) ? JsonConvert.DeserializeObject<List<RasEntry>>(File.ReadAllText(phoneBookPath)) : null);
+        }
+
+        // The book is read and written whole, so nothing stays open to release.
+        public void Dispose()
+        {
         }
 
         internal void Save()

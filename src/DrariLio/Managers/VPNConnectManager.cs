@@ -81,11 +81,12 @@ namespace DrariLio.Managers {
 		}
 		private void Dialer_DialCompleted(object sender, DialCompletedEventArgs e) {
 			try {
-				RasPhoneBook pb = new RasPhoneBook();
-				pb.Open(RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.User));
-				foreach (RasEntry entry in pb.Entries) {
-					if (entry.Name == ConnectName) {
-						entry.ClearCredentials();
+				using (RasPhoneBook pb = new RasPhoneBook()) {
+					pb.Open(RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.User));
+					foreach (RasEntry entry in pb.Entries) {
+						if (entry.Name == ConnectName) {
+							entry.ClearCredentials();
+						}
 					}
 				}
 
@@ -165,7 +166,7 @@ namespace DrariLio.Managers {
 					if (Tick != null) {
 						Tick(this, new VPNConnectManagerEventArgs( status, "VPN Disconnect"));
 					}
-					
+					stopCheckTorrent();
 				}
 			}
 			else {
@@ -187,6 +188,7 @@ namespace DrariLio.Managers {
 							if (Tick != null) {
 								Tick(this, new VPNConnectManagerEventArgs( status, "VPN Disconnect"));
 							}
+							stopCheckTorrent();
 						}
 					}
 						break;

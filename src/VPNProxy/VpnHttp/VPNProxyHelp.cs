@@ -125,15 +125,17 @@ namespace VPNProxy.VpnHttp
         {
             try
             {
-                RasPhoneBook pb = new RasPhoneBook();
-                pb.Open(RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.User));
-                foreach (RasEntry item in pb.Entries)
+                using (RasPhoneBook pb = new RasPhoneBook())
                 {
-                    if (item.Name == constEntryName)
+                    pb.Open(RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.User));
+                    foreach (RasEntry item in pb.Entries)
                     {
-                        item.ClearCredentials();
-                    }
+                        if (item.Name == constEntryName)
+                        {
+                            item.ClearCredentials();
+                        }
 
+                    }
                 }
                 if (e != null && e.Connected==false)
                 {
