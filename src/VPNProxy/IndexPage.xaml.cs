@@ -329,9 +329,9 @@ namespace VPNProxy
         {
             LoginImage.Source = new BitmapImage(new Uri("/image/ljzt_3.png", UriKind.RelativeOrAbsolute));
             Connectbtn.IsEnabled = true;
-            // The country button stays disabled while connected. Switching goes through the
-            // country list page, which reconnects.
-            CountryNodebtn.IsEnabled = false;
+            // The country button stays enabled while connected: the country list page reconnects
+            // to the country chosen there.
+            CountryNodebtn.IsEnabled = true;
             beginstoreboard.Storyboard.Stop();
         }
         public void UIConnectFalied()

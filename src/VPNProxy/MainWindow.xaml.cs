@@ -58,9 +58,9 @@ namespace VPNProxy
         {
             this.notifyIcon = new System.Windows.Forms.NotifyIcon();
             this.notifyIcon.BalloonTipText = "Unlimited VPN";   //设置tip文字
-            this.notifyIcon.ShowBalloonTip(2000);    //托盘起泡显示Tip文字
             this.notifyIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
             this.notifyIcon.Visible = true;
+            this.notifyIcon.ShowBalloonTip(2000);    //托盘起泡显示Tip文字
 
             System.Windows.Forms.MenuItem open = new System.Windows.Forms.MenuItem("Open");
             open.Click += new EventHandler(Show);
@@ -100,6 +100,7 @@ namespace VPNProxy
             {
                 VPNConnectManager.Instance.Disconnect();
             }
+            notifyIcon.Dispose();
             System.Windows.Application.Current.Shutdown();
         }
 
@@ -115,7 +116,10 @@ namespace VPNProxy
             /// </summary>
             public static void Associate(string extension, string progID, string description, string icon, string application)
             {
-                Registry.ClassesRoot.CreateSubKey(extension).SetValue("", progID);
+                using (RegistryKey extensionKey = Registry.ClassesRoot.CreateSubKey(extension))
+                {
+                    extensionKey.SetValue("", progID);
+                }
                 if (progID != null && progID.Length > 0)
                 {
                     using (RegistryKey key = Registry.ClassesRoot.CreateSubKey(progID))
@@ -126,11 +130,17 @@ namespace VPNProxy
                         }
                         if (icon != null)
                         {
-                            key.CreateSubKey("DefaultIcon").SetValue("", ToShortPathName(icon));
+                            using (RegistryKey iconKey = key.CreateSubKey("DefaultIcon"))
+                            {
+                                iconKey.SetValue("", ToShortPathName(icon));
+                            }
                         }
                         if (application != null)
                         {
-                            key.CreateSubKey("Shell\\Open\\Command").SetValue("", ToShortPathName(application) + " \"%1\"");
+                            using (RegistryKey commandKey = key.CreateSubKey("Shell\\Open\\Command"))
+                            {
+                                commandKey.SetValue("", ToShortPathName(application) + " \"%1\"");
+                            }
                         }
                     }
                 }
@@ -141,7 +151,10 @@ namespace VPNProxy
             /// </summary>
             public static bool IsAssociated(string extension)
             {
-                return Registry.ClassesRoot.OpenSubKey(extension, false) != null;
+                using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(extension, false))
+                {
+                    return key != null;
+                }
             }
 
             private static string ToShortPathName(string longName)

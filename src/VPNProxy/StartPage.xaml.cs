@@ -185,6 +185,7 @@ namespace VPNProxy
             if (await AppVersion.InAppReview())
             {
                 App.IsSubscribe = true;
+                Turnoff();
                 App.RootFrame.Content = new IndexPage();
                 return;
             }

@@ -209,7 +209,7 @@ namespace DotRas
         public bool Connected { get; private set; }
     }
 
-    public class RasDialer
+    public class RasDialer : IDisposable
     {
         public string EntryName { get; set; }
         public string PhoneBookPath { get; set; }
@@ -250,6 +250,11 @@ namespace DotRas
                 DialCompleted?.Invoke(this, new DialCompletedEventArgs(connected));
             });
             return new RasHandle();
+        }
+
+        // A dial holds nothing beyond its own task, so there is nothing to release.
+        public void Dispose()
+        {
         }
     }
 

@@ -79,7 +79,7 @@ namespace Windows.Web.Http
         public IHttpContent Content { get; set; }
     }
 
-    public class HttpResponseMessage
+    public class HttpResponseMessage : IDisposable
     {
         public HttpStatusCode StatusCode { get; internal set; }
         public IHttpContent Content { get; internal set; }
@@ -91,6 +91,11 @@ namespace Windows.Web.Http
                 throw new Exception("Response status code does not indicate success: " + (int)StatusCode + ".");
             }
             return this;
+        }
+
+        // The body is read in full when the response arrives, so nothing stays open.
+        public void Dispose()
+        {
         }
     }
 

@@ -18,6 +18,11 @@ namespace VPNProxy.Tests
 
             Assert.NotNull(reply);
             Assert.Contains(text, server.Feedback);
+
+            // The form post gives back the server's reply too.
+            string url = DataAPI.FeedbackApi();
+            int cut = url.LastIndexOf('/');
+            Assert.Equal(reply, await new BaseHttpService(url.Substring(0, cut)).Post(text, url.Substring(cut + 1)));
         }
     }
 }

@@ -59,6 +59,8 @@ namespace VPNProxy.Model
 
         private void PingCompletedCallback(object sender, System.Net.NetworkInformation.PingCompletedEventArgs e)
         {
+            ((System.Net.NetworkInformation.Ping)sender).Dispose();
+
             // If the operation was canceled, keep the previous value.
             if (e.Cancelled)
             {
@@ -71,9 +73,12 @@ namespace VPNProxy.Model
                 return;
             }
 
-            // RoundtripTime is stored whatever reply.Status says, so a non-success reply still
-            // overwrites the previous value.
+            // A reply that is not a success has no round trip, so it keeps the previous value.
             System.Net.NetworkInformation.PingReply reply = e.Reply;
+            if (reply.Status != System.Net.NetworkInformation.IPStatus.Success)
+            {
+                return;
+            }
 
             this.ping = reply.RoundtripTime;
         }
@@ -383,7 +388,7 @@ namespace VPNProxy.CheckIp
 
                 if (item.Key.ToString() == Iprule)
                 {
-                    ret = item.Value.ToString();
+                    ret = item.Value.GetString();
                     return ret;
                 }
 

@@ -38,12 +38,13 @@ namespace VPNProxy.Tool
                 // yields null instead of an exception.
                 Windows.Web.Http.HttpRequestMessage request = new Windows.Web.Http.HttpRequestMessage(Windows.Web.Http.HttpMethod.Post, new Uri(url));
                 request.Content = new Windows.Web.Http.HttpStringContent(body);
-                Windows.Web.Http.HttpClient client = new Windows.Web.Http.HttpClient();
-               
-                Windows.Web.Http.HttpResponseMessage response = await client.SendRequestAsync(request);
-                response.EnsureSuccessStatusCode();
-                string responseBody = await response.Content.ReadAsStringAsync();
-                return responseBody;
+                using (Windows.Web.Http.HttpClient client = new Windows.Web.Http.HttpClient())
+                using (Windows.Web.Http.HttpResponseMessage response = await client.SendRequestAsync(request))
+                {
+                    response.EnsureSuccessStatusCode();
+                    string responseBody = await response.Content.ReadAsStringAsync();
+                    return responseBody;
+                }
             }
             catch
             {
@@ -65,9 +66,8 @@ namespace VPNProxy.Tool
             {
                 if (i > 0)
                     builder.Append("&");
-                // Keys and values are not URL-encoded, so an '&' or '=' inside them changes how
-                // the form is parsed.
-                builder.AppendFormat("{0}={1}", item.Key, item.Value);
+                // Keys and values are URL-encoded, so an '&' or '=' inside them stays in its field.
+                builder.AppendFormat("{0}={1}", WebUtility.UrlEncode(item.Key), WebUtility.UrlEncode(item.Value));
                 i++;
             }
 
@@ -94,6 +94,7 @@ namespace VPNProxy.Tool
         public async Task<string> CommonHttpRequest(string data, string uri, string type)
         {
             string resuUri = string.Format("{0}/{1}", BaseUri, uri);
+            string result = "";
 
             using (HttpClient client = new HttpClient())
             {
@@ -113,13 +114,12 @@ namespace VPNProxy.Tool
                 // Posts a single form field named "info" carrying the whole data string.
                 HttpResponseMessage response = await client.PostAsync(resuUri, content);
 
-                Console.WriteLine(await response.Content.ReadAsStringAsync());
+                result = await response.Content.ReadAsStringAsync();
 
 
 
             }
-            // The reply is only written to the console; callers always receive an empty string.
-            return "";
+            return result;
         }
         public string Get(string uri)
         {
@@ -128,13 +128,14 @@ namespace VPNProxy.Tool
             try
             {
                 HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(result);
-                HttpWebResponse webResp = (HttpWebResponse)webReq.GetResponse();
                 // 读取网页HTML代码
-
-                StreamReader reader = new StreamReader(webResp.GetResponseStream(), Encoding.UTF8);
-                html = reader.ReadToEnd();
-                reader.Close();
-                webResp.Close();
+                using (HttpWebResponse webResp = (HttpWebResponse)webReq.GetResponse())
+                using (StreamReader reader = new StreamReader(webResp.GetResponseStream(), Encoding.UTF8))
+                {
+                    html = reader.ReadToEnd();
+                    reader.Close();
+                    webResp.Close();
+                }
             }
             catch (Exception e)
             {

@@ -76,7 +76,7 @@ namespace VPNProxy.VpnHttp
         public RasHandle Connect(IndexPage index, string entryname, String hostname, String username, String password)
         {
             // The UI switches to connecting before the entry is checked. The method always returns
-            // null; the outcome arrives in Dialer_DialCompleted.
+            // null; the outcome arrives in Dialer_DialCompleted, or at once when the dial cannot start.
             indexpage = index;
             indexpage.UIConnecting();
             RasHandle hRas = null;
@@ -109,6 +109,7 @@ namespace VPNProxy.VpnHttp
             catch (Exception ex)
             {
                 ex.ToString();
+                indexpage.UIConnectFalied();
                 return null;
             }
 
@@ -117,14 +118,16 @@ namespace VPNProxy.VpnHttp
         }
 
         /// <summary>
-        /// Runs after every dial attempt. It first clears the stored credentials of constEntryName
-        /// in the user phone book, then the UI shows success or failure. A null e counts as
-        /// success, and exceptions are swallowed.
+        /// Runs after every dial attempt. It first releases the finished dialer and clears the stored
+        /// credentials of constEntryName in the user phone book, then the UI shows success or
+        /// failure. A null e counts as success, and exceptions are swallowed.
         /// </summary>
         private void Dialer_DialCompleted(object sender, DialCompletedEventArgs e)
         {
             try
             {
+                ((RasDialer)sender).DialCompleted -= Dialer_DialCompleted;
+                ((RasDialer)sender).Dispose();
                 using (RasPhoneBook pb = new RasPhoneBook())
                 {
                     pb.Open(RasPhoneBook.GetPhoneBookPath(RasPhoneBookType.User));
@@ -158,7 +161,7 @@ namespace VPNProxy.VpnHttp
         //VPN是否连接中
         public bool IsEntryBusy(string entryname)
         {
-            return Dialer.IsBusy;
+            return Dialer != null && Dialer.IsBusy;
         }
 
         //获取VPN的IP
