@@ -100,7 +100,7 @@ namespace Windows.Security.Cryptography
 
 namespace Windows.Storage
 {
-    public enum CreationCollisionOption { FailIfExists }
+    public enum CreationCollisionOption { FailIfExists, OpenIfExists }
 
     public class StorageFile
     {
@@ -125,7 +125,7 @@ namespace Windows.Storage
         {
             string path = IOPath.Combine(Path, desiredName);
             Directory.CreateDirectory(Path);
-            new FileStream(path, FileMode.CreateNew).Dispose();
+            new FileStream(path, options == CreationCollisionOption.OpenIfExists ? FileMode.OpenOrCreate : FileMode.CreateNew).Dispose();
             return Task.FromResult(new StorageFile(path));
         }
 

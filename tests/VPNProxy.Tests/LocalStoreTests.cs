@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using DrariLio.Managers;
 using WinCoreLib.Core.Store;
+using Windows.Storage;
 using Xunit;
 
 namespace VPNProxy.Tests
@@ -38,6 +40,10 @@ namespace VPNProxy.Tests
         {
             long first = (long)StartTheProgram(CountAStart);
             Assert.Equal(first + 1, (long)StartTheProgram(CountAStart));
+
+            // A file cut short by an interrupted write starts the store empty.
+            File.WriteAllText(Path.Combine(ApplicationData.Current.LocalFolder.Path, "app_local_data.dat"), "{\"app_start_time\":4,\"vpn_li");
+            Assert.Equal(1L, (long)StartTheProgram(CountAStart));
         }
 
         private static void AskForTheLaterButton()

@@ -37,9 +37,15 @@ namespace WinCoreLib.Core.Store
             {
             }
             var temp = new Dictionary<string, object>();
-            // An empty or unreadable file keeps the empty map set at declaration.
+            // An empty, unreadable or broken file keeps the empty map set at declaration.
             if(jsonStr =="") return;
-            map = (Dictionary<string, object>) getObjectByJson(jsonStr, temp);
+            try
+            {
+                map = (Dictionary<string, object>) getObjectByJson(jsonStr, temp);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         public static LocalStore Instance
@@ -92,8 +98,8 @@ namespace WinCoreLib.Core.Store
         }
 
         /// <summary>
-        /// Callers cannot await this or see failures; every exception is caught, so a failed save
-        /// leaves the file unchanged without notice.
+        /// Callers cannot await this or see failures; a missing file is made again, and every
+        /// other exception is caught, so a failed save leaves the file unchanged without notice.
         /// </summary>
         public async void AsyncFile()
         {
@@ -102,7 +108,7 @@ namespace WinCoreLib.Core.Store
                 List<string> ssss = new List<string>();
                 string jsonStr = "";
                 jsonStr = getJsonByObject(this.map);
-                var file = await ApplicationData.Current.LocalFolder.GetFileAsync("app_local_data.dat");
+                var file = await ApplicationData.Current.LocalFolder.CreateFileAsync("app_local_data.dat", CreationCollisionOption.OpenIfExists);
                 await FileIO.WriteTextAsync(file, jsonStr);
                 jsonStr = null;
             }
