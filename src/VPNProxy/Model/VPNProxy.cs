@@ -92,9 +92,9 @@ namespace VPNProxy.Http
 
 
 
-    public class PasLY
+    public class SharedSecret
     {
-        public static readonly string PasLYString = "PLACEHOLDER_SECRET";
+        public static readonly string Value = "PLACEHOLDER_SECRET";
     }
 
 }

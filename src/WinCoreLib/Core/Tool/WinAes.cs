@@ -13,10 +13,10 @@ namespace WinCoreLib.Core.Tool {
 		}
 		/// <summary>Base64 text with the shared secret</summary>
 		public static string WinAESCrypt(string text) {
-			return Convert.ToBase64String(Crypt(Encoding.UTF8.GetBytes(text), PasLY.PasLYString, true));
+			return Convert.ToBase64String(Crypt(Encoding.UTF8.GetBytes(text), SharedSecret.Value, true));
 		}
 		public static string WinAESDecrypt(string text) {
-			return Encoding.UTF8.GetString(Crypt(Convert.FromBase64String(text), PasLY.PasLYString, false));
+			return Encoding.UTF8.GetString(Crypt(Convert.FromBase64String(text), SharedSecret.Value, false));
 		}
 		private static byte[] Crypt(byte[] data, string key, bool encrypt) {
 			byte[] secret = Encoding.UTF8.GetBytes(key);
