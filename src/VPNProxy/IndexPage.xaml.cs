@@ -16,7 +16,7 @@ namespace VPNProxy
     public partial class IndexPage : System.Windows.Controls.Page
     {
         public CountryNodePage g_CountryNodePage;
-        public BeginStoryboard beginstoreboard;
+        public BeginStoryboard beginStoryboard;
 
         /// <summary>
         /// Lets Dispatcher.Invoke run status events on the UI thread, whichever thread raises Tick.
@@ -27,7 +27,7 @@ namespace VPNProxy
         /// Index into VPNDataManager.Instance.dataList. The code treats -1 as no country chosen,
         /// and every reader needs it to stay within the list.
         /// </summary>
-        private int selectdCountryIndex = 0;
+        private int selectedCountryIndex = 0;
         /// <summary>
         /// Holds the last node handed out. It is passed back to VIPNodeToConnect or
         /// FreeNodeToConnect on the next connect.
@@ -43,14 +43,14 @@ namespace VPNProxy
             g_subwindow = new SubscribeWindow();
             VPNConnectManager.Instance.Tick += VPNConnectManagerHandler;
             VPNDataManager.Instance.Tick += VPNDataManagerHandler;
-            selectdCountryIndex=VPNDataManager.Instance.IndexOfUS();
-            g_CountryNodePage = new CountryNodePage(VPNDataManager.Instance.dataList, selectdCountryIndex);
+            selectedCountryIndex=VPNDataManager.Instance.IndexOfUS();
+            g_CountryNodePage = new CountryNodePage(VPNDataManager.Instance.dataList, selectedCountryIndex);
             g_CountryNodePage.Tick += CountryNodePageHandler;
 
             g_CountryNodePage.didSelected += CountryNodePageDidSelected;
 
             Loaded += IndexPage_Loaded;
-            beginstoreboard = Resources["LoginBeginStoryboardKey"] as BeginStoryboard;
+            beginStoryboard = Resources["LoginBeginStoryboardKey"] as BeginStoryboard;
         }
 
         private void CountryNodePageHandler(object sender, CountryNodePageEventArgs args)
@@ -68,7 +68,7 @@ namespace VPNProxy
         /// </summary>
         private void CountryNodePageDidSelected(object sender, int index)
         {
-            if (index == selectdCountryIndex)
+            if (index == selectedCountryIndex)
             {
                 return;
             }
@@ -88,7 +88,7 @@ namespace VPNProxy
                 }
             }
             // Must be stored before Connectbtn_Click, which reads it to pick the node.
-            selectdCountryIndex = index;
+            selectedCountryIndex = index;
             CountryChange();
 
             if (VPNConnectManager.Instance.status ==VPNConnectStatus.Connected)
@@ -129,7 +129,7 @@ namespace VPNProxy
                 case VPNConnectStatus.Disconnected:
                     ConnectStateLabel.Text = "DISCONNECTED";
                     Connectbtn.Content = "CONNECT";
-                    UIConnectFalied();
+                    UIConnectFailed();
                     break;
                 case VPNConnectStatus.Connecting:
                     ConnectStateLabel.Text = "CONNECTING";
@@ -154,9 +154,9 @@ namespace VPNProxy
         {
             // Falls back to the US index when a reload leaves the index out of range, e.g. index 7
             // after the list shrank to 5 entries.
-            if(selectdCountryIndex==-1|| selectdCountryIndex>= VPNDataManager.Instance.dataList.Count)
+            if(selectedCountryIndex==-1|| selectedCountryIndex>= VPNDataManager.Instance.dataList.Count)
             {
-                selectdCountryIndex = VPNDataManager.Instance.IndexOfUS();
+                selectedCountryIndex = VPNDataManager.Instance.IndexOfUS();
             }
             CountryChange();
         }
@@ -165,14 +165,14 @@ namespace VPNProxy
             
             // Data may still be empty here, and CountryChange returns on an empty list.
             VPNDataManager.Instance.startLoadData();
-            if (selectdCountryIndex == -1)
+            if (selectedCountryIndex == -1)
             {
                 return;
             }
             CountryChange();
         }
         /// <summary>
-        /// Shows the selected country's flag and name. Needs selectdCountryIndex within dataList
+        /// Shows the selected country's flag and name. Needs selectedCountryIndex within dataList
         /// whenever the list is not empty.
         /// </summary>
         private void CountryChange()
@@ -181,7 +181,7 @@ namespace VPNProxy
             {
                 return;
             }
-            VPNCountryModel selectModel = VPNDataManager.Instance.dataList[selectdCountryIndex];
+            VPNCountryModel selectModel = VPNDataManager.Instance.dataList[selectedCountryIndex];
             //当前连接国家的 图片
             BitmapImage bi0 = new BitmapImage(new Uri(selectModel.FlagInCode, UriKind.RelativeOrAbsolute));
             ConnectCountryFlagImage.Source = bi0;
@@ -279,12 +279,12 @@ namespace VPNProxy
                     //没有数据
                     return;
                 }
-                if (selectdCountryIndex == -1)
+                if (selectedCountryIndex == -1)
                 {
                     // No selection falls back to the first country.
-                    selectdCountryIndex = 0;
+                    selectedCountryIndex = 0;
                 }
-                VPNCountryModel selectModel = VPNDataManager.Instance.dataList[selectdCountryIndex];
+                VPNCountryModel selectModel = VPNDataManager.Instance.dataList[selectedCountryIndex];
                 //取出已选中的代理
                 if(App.IsSubscribe)
                 {
@@ -309,7 +309,7 @@ namespace VPNProxy
                 catch(Exception ee)
                 {
                     MessageBox.Show(ee.Message);
-                    UIConnectFalied();
+                    UIConnectFailed();
                 }
 
             }
@@ -320,7 +320,7 @@ namespace VPNProxy
         /// </summary>
         public void UIConnecting()
         {
-            beginstoreboard.Storyboard.Begin();
+            beginStoryboard.Storyboard.Begin();
             Connectbtn.IsEnabled = false;
             CountryNodebtn.IsEnabled = false;
         }
@@ -332,14 +332,14 @@ namespace VPNProxy
             // The country button stays enabled while connected: the country list page reconnects
             // to the country chosen there.
             CountryNodebtn.IsEnabled = true;
-            beginstoreboard.Storyboard.Stop();
+            beginStoryboard.Storyboard.Stop();
         }
-        public void UIConnectFalied()
+        public void UIConnectFailed()
         {
             LoginImage.Source = new BitmapImage(new Uri("/image/ljzt_0.png", UriKind.RelativeOrAbsolute));
             Connectbtn.IsEnabled = true;
             CountryNodebtn.IsEnabled = true;
-            beginstoreboard.Storyboard.Stop();
+            beginStoryboard.Storyboard.Stop();
         }
         /// <summary>
         /// Resets the image and buttons without stopping the storyboard.

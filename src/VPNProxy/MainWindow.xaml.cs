@@ -25,7 +25,7 @@ namespace VPNProxy
         {
             InitializeComponent();
             //初始化 托盘
-            InitNotyIcon();
+            InitNotifyIcon();
             // Set before StartPage is created, because pages reach the window and frame through
             // these statics.
             App.RootWindow = this;
@@ -54,7 +54,7 @@ namespace VPNProxy
         /// Open shows the window, Exit disconnects and shuts down, and a left double-click also
         /// shows the window.
         /// </summary>
-        private void InitNotyIcon()
+        private void InitNotifyIcon()
         {
             this.notifyIcon = new System.Windows.Forms.NotifyIcon();
             this.notifyIcon.BalloonTipText = "Unlimited VPN";   //设置tip文字
@@ -67,8 +67,8 @@ namespace VPNProxy
             System.Windows.Forms.MenuItem exit = new System.Windows.Forms.MenuItem("Exit");
             exit.Click += new EventHandler(Close);
             //关联托盘控件
-            System.Windows.Forms.MenuItem[] childen = new System.Windows.Forms.MenuItem[] { open, exit };
-            notifyIcon.ContextMenu = new System.Windows.Forms.ContextMenu(childen);
+            System.Windows.Forms.MenuItem[] children = new System.Windows.Forms.MenuItem[] { open, exit };
+            notifyIcon.ContextMenu = new System.Windows.Forms.ContextMenu(children);
             notifyIcon.MouseDoubleClick += (object o, System.Windows.Forms.MouseEventArgs e) =>
               {
                   if (e.Button == System.Windows.Forms.MouseButtons.Left) //双击左键

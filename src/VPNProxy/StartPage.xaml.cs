@@ -99,7 +99,7 @@ namespace VPNProxy
         /// <summary>
         /// Icon rotating exception closed method
         /// </summary>
-        public void ExectionTurnoff()
+        public void ExceptionTurnoff()
         {
             // Unlike Turnoff, this leaves ConfigTextblock visible so the error text set just
             // before stays on screen.
@@ -198,7 +198,7 @@ namespace VPNProxy
             {
                 SetBtnEnable(false);
                 ConfigTextblock.Text = "Sorry! Not Support.";
-                ExectionTurnoff();
+                ExceptionTurnoff();
             }
             else
             {
@@ -268,7 +268,7 @@ namespace VPNProxy
         }
 
         /// <summary>
-        /// Chekc Purchase Product method
+        /// Check Purchase Product method
         /// </summary>
         /// <param name="s"></param>
         /// <returns></returns>

@@ -163,7 +163,7 @@ namespace DrariLio.Managers {
             try {
                 string s = (string)LocalStore.Instance.GetObject("vpn_list_data");
                 Dictionary<string, string> resData = JsonConvert.DeserializeObject<Dictionary<string, string>>(s);
-                PasueData(resData["data"]);
+                ParseData(resData["data"]);
                 this.dataList.Clear();
                 foreach (var pair2 in vpnList) {
                     VPNCountryModel cd = new VPNCountryModel(pair2.Key, pair2.Value);
@@ -238,7 +238,7 @@ namespace DrariLio.Managers {
 
 		
 
-		private void HttpRequestComplete(string res, HttpExpextion e) {
+		private void HttpRequestComplete(string res, HttpException e) {
 			if (e != null) {
 				if (Tick != null) {
 					Tick(this, new VPNDataManagerEventArgs( e.Message));
@@ -255,7 +255,7 @@ namespace DrariLio.Managers {
 					resData = (Dictionary<string, string>)JsonToDict.Decode(res, resData.GetType());
 					string originData = resData["data"];
 
-					PasueData(originData);
+					ParseData(originData);
 
 					this.dataList.Clear();
 					foreach(var pair2 in vpnList) {
@@ -278,7 +278,7 @@ namespace DrariLio.Managers {
 				}
 			}
 		}
-		private void PasueData(string originData) {
+		private void ParseData(string originData) {
 			VPNListModel lm = JsonConvert.DeserializeObject<VPNListModel>(WinAes.WinAESDecrypt(originData));
 			this.vpnList.Clear();
 			foreach (VPNNodeModel n in lm.vpn_list) {

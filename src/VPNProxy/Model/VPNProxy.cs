@@ -139,12 +139,12 @@ namespace VPNProxy.Http
                     // Only the "username" and "password" entries are sent. A dictionary missing
                     // either key throws, and the catch turns that into an empty string.
                     List<KeyValuePair<string, string>> postData = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("username", m_PostData["username"]), new KeyValuePair<string, string>("password", m_PostData["password"]), };
-                    Windows.Web.Http.HttpResponseMessage respone = await http.PostAsync(new Uri(url), new Windows.Web.Http.HttpFormUrlEncodedContent(postData));
+                    Windows.Web.Http.HttpResponseMessage response = await http.PostAsync(new Uri(url), new Windows.Web.Http.HttpFormUrlEncodedContent(postData));
                     // EnsureSuccessStatusCode throws on a non-2xx status, and the catch returns
                     // "". Of the 2xx codes, only 200 OK returns the body; any other returns "".
-                    if (respone.EnsureSuccessStatusCode().StatusCode.ToString().ToLower() == "ok")
+                    if (response.EnsureSuccessStatusCode().StatusCode.ToString().ToLower() == "ok")
                     {
-                        string ret = await respone.Content.ReadAsStringAsync();
+                        string ret = await response.Content.ReadAsStringAsync();
                         return ret;
                     }
                     else

@@ -93,7 +93,7 @@ namespace VPNProxy.Tool
         }
         public async Task<string> CommonHttpRequest(string data, string uri, string type)
         {
-            string resuUri = string.Format("{0}/{1}", BaseUri, uri);
+            string requestUri = string.Format("{0}/{1}", BaseUri, uri);
             string result = "";
 
             using (HttpClient client = new HttpClient())
@@ -112,7 +112,7 @@ namespace VPNProxy.Tool
                 client.DefaultRequestHeaders.Add("App-device", "windows");
                 client.DefaultRequestHeaders.Add("App-os", "windows");
                 // Posts a single form field named "info" carrying the whole data string.
-                HttpResponseMessage response = await client.PostAsync(resuUri, content);
+                HttpResponseMessage response = await client.PostAsync(requestUri, content);
 
                 result = await response.Content.ReadAsStringAsync();
 

@@ -109,7 +109,7 @@ namespace VPNProxy.VpnHttp
             catch (Exception ex)
             {
                 ex.ToString();
-                indexpage.UIConnectFalied();
+                indexpage.UIConnectFailed();
                 return null;
             }
 
@@ -143,7 +143,7 @@ namespace VPNProxy.VpnHttp
                 if (e != null && e.Connected==false)
                 {
                     //连接失败
-                    indexpage.UIConnectFalied();
+                    indexpage.UIConnectFailed();
 
                 }
                 else

@@ -5,8 +5,8 @@ using System.Text;
 using System.Threading.Tasks;
 
 namespace WinCoreLib.Core.Net {
-	public class HttpExpextion : Exception {
-		public HttpExpextion(string message) : base(message) {
+	public class HttpException : Exception {
+		public HttpException(string message) : base(message) {
 		}
 	}
 	/// <summary>One request; AsyncDo calls back on the caller's context with the body or the failure</summary>
@@ -23,13 +23,13 @@ namespace WinCoreLib.Core.Net {
 			this.content = content;
 		}
 
-		public async void AsyncDo(Action<string, HttpExpextion> callback) {
+		public async void AsyncDo(Action<string, HttpException> callback) {
 			string body = null;
-			HttpExpextion error = null;
+			HttpException error = null;
 			try {
 				body = await Task.Run(() => Send());
 			} catch (Exception e) {
-				error = new HttpExpextion((e.InnerException ?? e).Message);
+				error = new HttpException((e.InnerException ?? e).Message);
 			}
 			// the await came back on the caller's context
 			callback(body, error);
