@@ -21,7 +21,7 @@ namespace VPNProxy
         /// <summary>
         /// Lets Dispatcher.Invoke run status events on the UI thread, whichever thread raises Tick.
         /// </summary>
-        private delegate void UpdateConnectStatusDelegate(object sender, VPNConnectManagerEventArgs even);
+        private delegate void UpdateConnectStatusDelegate(object sender, VPNConnectManagerEventArgs e);
         private SubscribeWindow g_subwindow;
         /// <summary>
         /// Index into VPNDataManager.Instance.dataList. The code treats -1 as no country chosen,
@@ -113,13 +113,13 @@ namespace VPNProxy
         /// Only Type 1 events change the UI. Disconnecting updates only the text and leaves the
         /// buttons and animation as they were.
         /// </summary>
-        private void _VPNConnectManagerHandler(object sender, VPNConnectManagerEventArgs even)
+        private void _VPNConnectManagerHandler(object sender, VPNConnectManagerEventArgs e)
         {
-            if (even.Type != 1)
+            if (e.Type != 1)
             {
                 return;
             }
-            switch (even.Status)
+            switch (e.Status)
             {
                 case VPNConnectStatus.Connected:
                     ConnectStateLabel.Text = "CONNECTED";
@@ -145,12 +145,12 @@ namespace VPNProxy
         /// <summary>
         /// Invoke blocks the raising thread until the UI has been updated.
         /// </summary>
-        private void VPNConnectManagerHandler(object sender, VPNConnectManagerEventArgs even)
+        private void VPNConnectManagerHandler(object sender, VPNConnectManagerEventArgs e)
         {
             UpdateConnectStatusDelegate update = new UpdateConnectStatusDelegate(_VPNConnectManagerHandler);
-            Dispatcher.Invoke(update, new object[] { sender, even });
+            Dispatcher.Invoke(update, new object[] { sender, e });
         }
-        private void VPNDataManagerHandler(object sender, VPNDataManagerEventArgs even)
+        private void VPNDataManagerHandler(object sender, VPNDataManagerEventArgs e)
         {
             // Falls back to the US index when a reload leaves the index out of range, e.g. index 7
             // after the list shrank to 5 entries.

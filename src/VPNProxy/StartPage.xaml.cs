@@ -68,10 +68,10 @@ namespace VPNProxy
             {
                 // Index 2 is the RotateTransform because of the child order declared in XAML
                 // (Scale, Skew, Rotate, Translate). Reordering those children breaks this cast.
-                RotateTransform skin = tg.Children[2] as RotateTransform;
+                RotateTransform rotate = tg.Children[2] as RotateTransform;
                 // Rotate around the image centre rather than its top-left corner.
                 img.RenderTransformOrigin = new Point(.5d, .5d);
-                skin.Angle += 7d;
+                rotate.Angle += 7d;
             }
             img.RenderTransform = tg;
         }

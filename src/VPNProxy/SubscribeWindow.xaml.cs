@@ -51,9 +51,9 @@ namespace VPNProxy
             if (tg != null)
             {
                 // Index 2 matches the RotateTransform position in this window's XAML.
-                RotateTransform skin = tg.Children[2] as RotateTransform;
+                RotateTransform rotate = tg.Children[2] as RotateTransform;
                 img.RenderTransformOrigin = new Point(.5d, .5d);
-                skin.Angle += 7d;
+                rotate.Angle += 7d;
             }
             img.RenderTransform = tg;
         }

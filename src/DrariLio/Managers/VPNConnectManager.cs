@@ -150,7 +150,7 @@ namespace DrariLio.Managers {
                 }
 			}
 		}
-		private void ConnectCheckHandler(object sender, EventArgs even) {
+		private void ConnectCheckHandler(object sender, EventArgs e) {
 			RasConnection currentConnect=null;
 
 			foreach (RasConnection conn in RasConnection.GetActiveConnections()) {

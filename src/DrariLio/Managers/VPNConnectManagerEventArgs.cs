@@ -12,10 +12,10 @@ namespace DrariLio.Managers {
 			this.Status = s;
 			this.Msg = msg;
 		}
-		public int Even { get; set; }
+		public int Event { get; set; }
 		public VPNConnectManagerEventArgs(int e, string msg) {
 			this.Type = 2;
-			this.Even = e;
+			this.Event = e;
 			this.Msg = msg;
 		}
 	}

@@ -207,8 +207,8 @@ namespace DrariLio.Managers {
 			using (HttpClient client = new HttpClient()) {
 				try {
 					string url = DataAPI.APPInfoApi();
-					Uri hbbb = new Uri($"{url}?app_package_name={pn}");
-					HttpResponseMessage response = await client.PostAsync(hbbb, null);
+					Uri uri = new Uri($"{url}?app_package_name={pn}");
+					HttpResponseMessage response = await client.PostAsync(uri, null);
 					if (response.StatusCode == Windows.Web.Http.HttpStatusCode.Ok)
 					{
 						string res = await response.Content.ReadAsStringAsync();

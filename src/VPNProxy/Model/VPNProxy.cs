@@ -339,11 +339,11 @@ namespace VPNProxy.CheckIp
                     return ret;
                 }
 
-                JsonObject oL1 = Windows.Data.Json.JsonObject.Parse(ipstr);
+                JsonObject json = Windows.Data.Json.JsonObject.Parse(ipstr);
 
                 // Only the first key equal to Type decides the result; the rest of the object is
                 // ignored.
-                foreach (var jstr in oL1)
+                foreach (var jstr in json)
                 {
                     if (jstr.Key.ToString() == Type)
                     {
@@ -379,11 +379,11 @@ namespace VPNProxy.CheckIp
         /// Returns the value of the first key equal to Iprule, or an empty string when no key
         /// matches.
         /// </summary>
-        public static String GetRemoteLocalip(JsonObject oL, string Iprule)
+        public static String GetRemoteLocalip(JsonObject json, string Iprule)
         {
 
             string ret = "";
-            foreach (var item in oL)
+            foreach (var item in json)
             {
 
                 if (item.Key.ToString() == Iprule)

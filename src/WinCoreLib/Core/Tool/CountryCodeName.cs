@@ -23,8 +23,8 @@ namespace WinCoreLib.Core.Tool {
 		private CountryCodeName () {
 			try {
 				string jsonstr = Resources.encountryjson;
-				Dictionary<string, List<CountryCodeNameModel>> data_ = JsonConvert.DeserializeObject<Dictionary<string, List<CountryCodeNameModel>>>(jsonstr);
-				List<CountryCodeNameModel> data=data_["data"];
+				Dictionary<string, List<CountryCodeNameModel>> json = JsonConvert.DeserializeObject<Dictionary<string, List<CountryCodeNameModel>>>(jsonstr);
+				List<CountryCodeNameModel> data=json["data"];
 				this.countryList = new Dictionary<string, CountryCodeNameModel>();
 				foreach (var item in data) {
 					this.countryList[item.countryCode] = item;
