@@ -345,9 +345,9 @@ namespace VPNProxy.CheckIp
                 // ignored.
                 foreach (var jstr in json)
                 {
-                    if (jstr.Key.ToString() == Type)
+                    if (jstr.Key == Type)
                     {
-                        if (jstr.Key.ToString() == Type && jstr.Value.GetString() == Rule)
+                        if (jstr.Key == Type && jstr.Value.GetString() == Rule)
                         {
                             ret = 1;
                             return ret;
@@ -386,7 +386,7 @@ namespace VPNProxy.CheckIp
             foreach (var item in json)
             {
 
-                if (item.Key.ToString() == Iprule)
+                if (item.Key == Iprule)
                 {
                     ret = item.Value.GetString();
                     return ret;

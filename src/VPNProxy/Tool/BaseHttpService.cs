@@ -123,11 +123,10 @@ namespace VPNProxy.Tool
         }
         public string Get(string uri)
         {
-            string result = string.Format("{0}", uri);
             string html = "";
             try
             {
-                HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(result);
+                HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(uri);
                 // 读取网页HTML代码
                 using (HttpWebResponse webResp = (HttpWebResponse)webReq.GetResponse())
                 using (StreamReader reader = new StreamReader(webResp.GetResponseStream(), Encoding.UTF8))

@@ -13,7 +13,6 @@ namespace VPNProxy.VpnHttp
         /// </summary>
         public static string constEntryName = "Lanrevik VPN"; 
         private RasDialer Dialer = null;
-        private RasDialer Dialer_new = null;
         private RasPhoneBook AllUsersPhoneBook = null;
         IndexPage indexpage = null;
 
@@ -79,7 +78,6 @@ namespace VPNProxy.VpnHttp
             // null; the outcome arrives in Dialer_DialCompleted, or at once when the dial cannot start.
             indexpage = index;
             indexpage.UIConnecting();
-            RasHandle hRas = null;
             Dialer = new RasDialer();
             // SetEntry opens this phone book, so it must exist before SetEntry runs.
             AllUsersPhoneBook = new RasPhoneBook();
@@ -90,12 +88,6 @@ namespace VPNProxy.VpnHttp
             }
             Dialer.EntryName = entryname;
             Dialer.PhoneBookPath = AllUsersPhoneBook.Path;
-            Dialer_new = new RasDialer();
-            Dialer_new = Dialer;
-            // Dialer_new refers to the same dialer, so this sets Dialer.PhoneNumber.
-            Dialer_new.PhoneNumber = hostname;
-            Dialer_new = null;
-
             try
             {
                 Dialer.Credentials = new NetworkCredential(username, password);
@@ -114,7 +106,7 @@ namespace VPNProxy.VpnHttp
             }
 
 
-            return hRas;
+            return null;
         }
 
         /// <summary>

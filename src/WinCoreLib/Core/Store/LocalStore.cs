@@ -105,12 +105,9 @@ namespace WinCoreLib.Core.Store
         {
             try
             {
-                List<string> ssss = new List<string>();
-                string jsonStr = "";
-                jsonStr = getJsonByObject(this.map);
+                string jsonStr = getJsonByObject(this.map);
                 var file = await ApplicationData.Current.LocalFolder.CreateFileAsync("app_local_data.dat", CreationCollisionOption.OpenIfExists);
                 await FileIO.WriteTextAsync(file, jsonStr);
-                jsonStr = null;
             }
             catch (Exception e)
             {
