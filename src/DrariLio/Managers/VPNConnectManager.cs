@@ -122,7 +122,6 @@ namespace DrariLio.Managers {
 						device = d;
 					}
 				}
-				string ip = IPAddress.Loopback.ToString();
 				var entry = RasEntry.CreateVpnEntry(ConnectName, ConnectName, RasVpnStrategy.IkeV2Only, device);
 				entry.Options.RequireDataEncryption = true;
 				entry.Options.RequireEap = true;

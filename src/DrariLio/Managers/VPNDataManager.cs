@@ -251,8 +251,7 @@ namespace DrariLio.Managers {
 					//缓存资源
 					LocalStore.Instance.SetObject("vpn_list_data", res);
 					LocalStore.Instance.AsyncFile();
-					Dictionary<string, string> resData = new Dictionary<string, string>();
-					resData = (Dictionary<string, string>)JsonToDict.Decode(res, resData.GetType());
+					Dictionary<string, string> resData = (Dictionary<string, string>)JsonToDict.Decode(res, typeof(Dictionary<string, string>));
 					string originData = resData["data"];
 
 					ParseData(originData);
